@@ -50,6 +50,13 @@ namespace FrameTranslatePc
             string endpoint = apiKey.EndsWith(":fx", StringComparison.OrdinalIgnoreCase)
                 ? "https://api-free.deepl.com/v2/translate"
                 : "https://api.deepl.com/v2/translate";
+            // DEEPL_API_URL, when set, points the request at another server, such as the stand-in
+            // in stubs/deepl.
+            string endpointSetting = Environment.GetEnvironmentVariable("DEEPL_API_URL");
+            if (!string.IsNullOrEmpty(endpointSetting))
+            {
+                endpoint = endpointSetting;
+            }
 
             // Assigned before the request is created; this sets the protocol for the whole
             // process, not only this call.
