@@ -6,8 +6,8 @@ using System.Windows.Forms;
 namespace FrameTranslatePc
 {
     /// <summary>
-    /// Main settings window, kept alive for the whole process. Closing it only minimizes; the
-    /// process ends only after RequestExit sets reallyExiting.
+    /// Main settings window, kept alive for the whole process. Closing it by hand only minimizes;
+    /// the process ends after RequestExit sets reallyExiting, or when Windows closes it.
     /// </summary>
     internal sealed class MainForm : Form
     {
@@ -76,11 +76,11 @@ namespace FrameTranslatePc
 
         /// <summary>
         /// A close from the title bar or taskbar is cancelled and the window is minimized, so the
-        /// floating button keeps working.
+        /// floating button keeps working. A shutdown, logoff or task manager close goes through.
         /// </summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (!reallyExiting)
+            if (!reallyExiting && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 ShowInTaskbar = true;
@@ -266,7 +266,15 @@ namespace FrameTranslatePc
         /// </summary>
         private void RefreshLanguages()
         {
+            Control[] oldChips = new Control[languagePanel.Controls.Count];
+            languagePanel.Controls.CopyTo(oldChips, 0);
             languagePanel.Controls.Clear();
+            foreach (Control oldChip in oldChips)
+            {
+                Font oldFont = oldChip.Font;
+                oldChip.Dispose();
+                oldFont.Dispose();
+            }
             for (int i = 0; i < LanguageOption.Supported.Length; i++)
             {
                 LanguageOption option = LanguageOption.Supported[i];

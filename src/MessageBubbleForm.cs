@@ -68,9 +68,9 @@ namespace FrameTranslatePc
             label.Text = message;
             Rectangle area = Screen.PrimaryScreen.WorkingArea;
             int width = Math.Min(720, Math.Max(320, area.Width - 80));
-            // The 32 subtracted from the width matches the 16 px left padding plus allowance, so
-            // the measured wrap is close to what the label shows.
-            Size measured = TextRenderer.MeasureText(message, label.Font, new Size(width - 32, 0), TextFormatFlags.WordBreak);
+            // The 52 subtracted from the width is the 16 px left and 36 px right padding, so the
+            // measured wrap is what the label shows.
+            Size measured = TextRenderer.MeasureText(message, label.Font, new Size(width - 52, 0), TextFormatFlags.WordBreak);
             Size = new Size(width, Math.Max(74, measured.Height + 32));
             closeButton.Location = new Point(ClientSize.Width - closeButton.Width - 6, 5);
             Location = new Point(area.Left + 24, area.Top + 72);

@@ -25,6 +25,11 @@ namespace FrameTranslatePc
 
             form.Close();
             Assert.False(form.IsDisposed);
+            File.Delete(UiTest.SettingsFile);
+            FormClosingEventArgs shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            UiTest.Raise(form, "OnFormClosing", shutdown);
+            Assert.False(shutdown.Cancel);
+            Assert.Contains("fabX=", File.ReadAllText(UiTest.SettingsFile));
             UiTest.Click(form, "終了");
             Assert.True(form.IsDisposed);
             Assert.Null(UiTest.OpenForm<FloatingButtonForm>());

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -68,6 +69,19 @@ namespace FrameTranslatePc
                 string label;
                 Assert.Equal("[EN-US] " + read, translator.Translate(read, LanguageOption.FromKey("en"), DeepLStandIn.Key, out label));
                 Assert.True(ocr.HasJapaneseData);
+            }
+        }
+
+        [Fact]
+        public void LongResultWrapsInsideTheBubble()
+        {
+            string message = "DeepL -> English\r\n" + string.Join(" ", Enumerable.Repeat("the floating circle waits for the next selection", 13));
+            using (MessageBubbleForm bubble = new MessageBubbleForm())
+            {
+                bubble.ShowMessage(message, false);
+                Label label = UiTest.Find<Label>(bubble, message);
+                Size needed = TextRenderer.MeasureText(message, label.Font, new Size(label.Width, 0), TextFormatFlags.WordBreak);
+                Assert.True(label.Height >= needed.Height, label.Height + " < " + needed.Height);
             }
         }
 

@@ -63,7 +63,7 @@ namespace FrameTranslatePc
         /// </summary>
         public static void Raise(Control control, string method, EventArgs args)
         {
-            typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args });
+            control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args });
         }
 
         /// <summary>
