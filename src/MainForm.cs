@@ -437,7 +437,7 @@ namespace FrameTranslatePc
             try
             {
                 string ocr;
-                using (System.Drawing.Bitmap capture = CaptureHelper.Capture(result, false))
+                using (Bitmap capture = CaptureHelper.Capture(result, false))
                 {
                     // If the first OCR pass throws, the area is captured again with the alternate
                     // flag and read again. An exception from the second pass reaches the outer
@@ -449,7 +449,7 @@ namespace FrameTranslatePc
                     }
                     catch
                     {
-                        using (System.Drawing.Bitmap alt = CaptureHelper.Capture(result, true))
+                        using (Bitmap alt = CaptureHelper.Capture(result, true))
                         {
                             PostMessage("OCRで再読み取り中...", false);
                             ocr = ocrEngine.Recognize(alt, true);
@@ -459,9 +459,9 @@ namespace FrameTranslatePc
 
                 PostMessage("翻訳中...", false);
                 LanguageOption target = LanguageOption.FromKey(settings.TargetLanguageKey);
-                string meaning;
-                string translated = translatorEngine.Translate(ocr, target, settings.DeepLApiKey, out meaning);
-                message = meaning + " -> " + target.Label + "\r\n" + translated + "\r\n\r\nOCR: " + ShortPreview(ocr);
+                string sourceLabel;
+                string translated = translatorEngine.Translate(ocr, target, settings.DeepLApiKey, out sourceLabel);
+                message = sourceLabel + " -> " + target.Label + "\r\n" + translated + "\r\n\r\nOCR: " + ShortPreview(ocr);
             }
             catch (Exception ex)
             {
