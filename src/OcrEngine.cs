@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
@@ -263,13 +264,12 @@ namespace FrameTranslatePc {
                 confidenceCount++;
                 currentLine = lineKey;
             }
-            int averageConfidence = 0;
+            int confidenceBonus = 0;
             if (confidenceCount > 0) {
-                double average = confidenceSum / confidenceCount;
-                averageConfidence = (int)Math.Round(average);
-                averageConfidence += Math.Min(60, confidenceCount * 6);
+                confidenceBonus = (int)Math.Round(confidenceSum / confidenceCount);
+                confidenceBonus += Math.Min(60, confidenceCount * 6);
             }
-            return new OcrText(builder.ToString(), averageConfidence);
+            return new OcrText(builder.ToString(), confidenceBonus);
         }
 
         /// <summary>
@@ -346,9 +346,9 @@ namespace FrameTranslatePc {
             Bitmap upscaled = new Bitmap(source.Width * scale + padding * 2, source.Height * scale + padding * 2);
             using (Graphics graphics = Graphics.FromImage(upscaled)) {
                 graphics.Clear(Color.White);
-                graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                graphics.SmoothingMode = SmoothingMode.HighQuality;
                 graphics.DrawImage(source, new Rectangle(padding, padding, source.Width * scale, source.Height * scale));
             }
             bool dark = HasDarkBackground(source);
@@ -698,9 +698,9 @@ namespace FrameTranslatePc {
             return string.Join("+", languages.ToArray());
         }
 
-        private void AddIfExists(List<string> langs, string dataPath, string language) {
+        private void AddIfExists(List<string> languages, string dataPath, string language) {
             if (File.Exists(Path.Combine(dataPath, language + ".traineddata"))) {
-                langs.Add(language);
+                languages.Add(language);
             }
         }
 
