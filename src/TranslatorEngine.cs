@@ -113,8 +113,7 @@ namespace FrameTranslatePc
         private string ParseTranslatedText(string json)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            object root = serializer.DeserializeObject(json);
-            Dictionary<string, object> rootObject = (Dictionary<string, object>)root;
+            Dictionary<string, object> rootObject = (Dictionary<string, object>)serializer.DeserializeObject(json);
             // Only the first entry is used because exactly one text field is sent.
             object[] translations = rootObject["translations"] as object[];
 
