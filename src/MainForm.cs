@@ -648,7 +648,7 @@ namespace FrameTranslatePc
                 Width = width,
                 Height = height,
                 BackColor = Color.White,
-                Margin = new Padding(0, 0, 0, 0)
+                Margin = Padding.Empty
             };
         }
     }
